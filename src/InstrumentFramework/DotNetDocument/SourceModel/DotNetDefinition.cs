@@ -118,7 +118,7 @@ namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
                 // the plugin is not installed the empty name stays and the lookup repeats on every
                 // read.
                 if (string.IsNullOrEmpty(_displayName)
-                    && this.Host.GetSharedExportedValue<DotNetPluginProvider>().TryGetPluginFactoryAndInfoByUniqueName(UniqueName, out _, out var pluginInformation))
+                    && this.Host.GetSharedExportedValue<DotNetPluginDiscoverHostedContent>().TryGetPluginFactoryAndInfoByUniqueName(UniqueName, out _, out var pluginInformation))
                 {
                     _displayName = pluginInformation.DisplayName;
                 }
@@ -255,7 +255,7 @@ namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
 
             if (!string.IsNullOrEmpty(UniqueName))
             {
-                result = this.Host.GetSharedExportedValue<DotNetPluginProvider>()
+                result = this.Host.GetSharedExportedValue<DotNetPluginDiscoverHostedContent>()
                                   .TryGetPluginFactoryAndInfoByUniqueName(UniqueName, out pluginFactory, out pluginInformation);
             }
 
@@ -299,14 +299,14 @@ namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
             // both stay as loaded.
             if (!string.IsNullOrEmpty(dotNetDefinition.UniqueName))
             {
-                if (dotNetDefinition.Host.GetSharedExportedValue<DotNetPluginProvider>()
+                if (dotNetDefinition.Host.GetSharedExportedValue<DotNetPluginDiscoverHostedContent>()
                                         .TryGetPluginFactoryAndInfoByUniqueName(dotNetDefinition.UniqueName, out _, out var pluginInformation))
                 {
                     dotNetDefinition.DisplayName = pluginInformation.DisplayName;
                 }
             }
             else if (!string.IsNullOrEmpty(dotNetDefinition.DisplayName)
-                && dotNetDefinition.Host.GetSharedExportedValue<DotNetPluginProvider>()
+                && dotNetDefinition.Host.GetSharedExportedValue<DotNetPluginDiscoverHostedContent>()
                                         .TryGetPluginFactoryAndInfoByDisplayName(dotNetDefinition.DisplayName, out _, out var pluginInformation))
             {
                 dotNetDefinition.UniqueName = pluginInformation.UniqueName;

@@ -45,9 +45,9 @@ namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
                 // because otherwise UpdateUserInterfaceText will always get called with the display name from the definition
                 // at the time of first use, not at the time of call.
                 _testStandIntegrationOperations ??= new TestStandCustomPluginIntegrationOperations(
-                                            DotNetDefinition.DisplayName,
-                                            DotNetDefinition.DisplayName,
-                                            DotNetDefinition.DisplayName,
+                                            () => DotNetDefinition.DisplayName,
+                                            () => DotNetDefinition.DisplayName,
+                                            () => DotNetDefinition.DisplayName,
                                             () => DotNetDefinition.RunTimeConfiguration);
 
                 return _testStandIntegrationOperations;
@@ -75,8 +75,8 @@ namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
 
         public void StopAllOutputs()
         {
-            // Fire-and-forget; PluginSession is not null-checked here, unlike OnSiteFilterChanged.
-            DotNetDefinition.PluginSession.OnStopAllOutputsAsync().IgnoreAwait();
+            // Fire-and-forget; like OnSiteFilterChanged, nothing is sent when there is no plugin session.
+            DotNetDefinition.PluginSession?.OnStopAllOutputsAsync().IgnoreAwait();
         }
 
         public void OnSiteFilterChanged(IEnumerable<int> chosenSites)
@@ -92,7 +92,7 @@ namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
             base.ModelPropertyChanged(modelElement, propertyName, transactionItem);
 
             // Only changes on the definition are relayed, and only IsRunning among them.
-            if (modelElement is not DotNetDefinition)
+            if (modelElement is not SourceModel.DotNetDefinition)
             {
                 return;
             }
