@@ -81,9 +81,7 @@ while ((line = Console.ReadLine()) != null)
                 Console.WriteLine(File.ReadAllText(document.Envoy.GetFilePath()));
                 break;
             case "close" when document != null:
-                document.RemoveDotNetDefinitionObserver(observer);
-                document.Close();
-                document = null;
+                Close();
                 break;
             default:
                 Console.WriteLine("usage: plugins | new FILE UNIQUE-NAME | open FILE | then: edit|runtime TEXT | running on|off | undo | redo | sites N ... | stop | teststand | save | close");
@@ -96,9 +94,16 @@ while ((line = Console.ReadLine()) != null)
     }
 }
 
+void Close()
+{
+    document?.RemoveDotNetDefinitionObserver(observer);
+    document?.Close();
+    document = null;
+}
+
 DotNetDocument Open(Envoy envoy)
 {
-    document?.Close();
+    Close();
     var opened = (DotNetDocument)Document.Open(envoy, PanelPresentation.Document);
     var definition = opened.DotNetDefinition;
     Console.WriteLine($"{envoy.GetFilePath()}: unique name '{definition.UniqueName}', display name '{definition.DisplayName}', toolbar {opened.ShowToolBar}, shows: {opened.EditControls[0]}");
