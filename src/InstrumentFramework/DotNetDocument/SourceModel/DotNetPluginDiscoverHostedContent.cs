@@ -22,8 +22,8 @@ namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
         public DotNetPluginDiscoverHostedContent()
         {
             PluginType = Strings.PluginName;
-            ModelDefinitionType = "NationalInstruments.InstrumentFramework.DotNetDocument";
-            DefinitionType = "NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel.DotNetDefinition";
+            ModelDefinitionType = DotNetDocumentType.ModelDefinitionType;
+            DefinitionType = DotNetDefinition.DefinitionType;
         }
 
         /// <summary>
