@@ -28,9 +28,7 @@ namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
         /// Keyword that links the export factory, the envoy initializer and ModelDefinitionType;
         /// all three must agree.
         /// </summary>
-        public const string DefinitionType = "NationalInstruments." +
-            "InstrumentFramework.DotNetDocument." +
-            "SourceModel.DotNetDefinition";
+        public const string DefinitionType = "NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel.DotNetDefinition";
         /// <summary>
         /// Defines the <see cref="DisplayName"/> property symbol.
         /// </summary>
