@@ -52,8 +52,7 @@ namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
 
             private static DotNetPluginSession GetPluginSession(Envoy associatedEnvoy)
             {
-                var definition = GetDotNetDefinition(associatedEnvoy);
-                return definition.PluginSession;
+                return GetDotNetDefinition(associatedEnvoy).PluginSession;
             }
 
             private static DotNetDefinition GetDotNetDefinition(Envoy associatedEnvoy)
