@@ -10,7 +10,7 @@ using NationalInstruments.InstrumentFramework.Plugins;
 namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
 {
     /// <summary>
-    /// Is interited from IDiscoverHostedContent and returns plugin infromation
+    /// Is inherited from IDiscoverHostedContent and returns plugin information
     /// </summary>
     [Export(typeof(DotNetPluginDiscoverHostedContent))]
     [Export(typeof(IDiscoverHostedContent))]
@@ -77,7 +77,7 @@ namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
         }
 
         /// <summary>
-        /// Gets the first plug-in and information with the specified unique name in this brigde.
+        /// Gets the first plug-in and information with the specified unique name in this bridge.
         /// </summary>
         public bool TryGetPluginFactoryAndInfoByUniqueName(string uniqueName, out IPanelPluginFactory pluginFactory, out IPanelPluginInformation pluginInformation)
         {
@@ -98,7 +98,7 @@ namespace NationalInstruments.InstrumentFramework.DotNetDocument.SourceModel
         }
 
         /// <summary>
-        /// Gets the first plug-in and information with the specified display name in this brigde.
+        /// Gets the first plug-in and information with the specified display name in this bridge.
         /// </summary>
         public bool TryGetPluginFactoryAndInfoByDisplayName(string displayName, out IPanelPluginFactory pluginFactory, out IPanelPluginInformation pluginInformation)
         {
